@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Data;
 using System.IO;
 using DatabaseHelper;
@@ -22,6 +23,24 @@ class Program
         Console.WriteLine("SQLite GetColumnNameFromTable: " + string.Join(", ", sqlite.GetColumnNameFromTable("fruit")));
         sqlite.Close();
         File.Delete(file);
+
+        // Against the SQL Server stand-in that ./run.sh example starts on 127.0.0.1.
+        var server = new SqlServerHelper("127.0.0.1", "example", "demo", "demo");
+        server.ExecuteNonQuery("create table fruit (id integer, name text, price real)");
+        Console.WriteLine("SQL Server ExecuteNonQuery: " + server.ExecuteNonQuery("insert into fruit values (1, 'apple', 1.5), (2, 'pear', null)") + " rows");
+        Print("SQL Server ReturnDataTable", server.ReturnDataTable("select * from fruit"));
+        using (IDataReader reader = server.ReturnDataReader("select name from fruit"))
+        {
+            while (reader.Read())
+            {
+                Console.WriteLine("SQL Server ReturnDataReader: " + reader[0]);
+            }
+        }
+        server.ExecuteSqlTran(new ArrayList { "insert into fruit values (3, 'plum', 0.25)", "update fruit set price = 2 where id = 2" });
+        Print("SQL Server after ExecuteSqlTran", server.ReturnDataTable("select * from fruit"));
+        Console.WriteLine("SQL Server GetDataBases: " + string.Join(", ", server.GetDataBases()));
+        Console.WriteLine("SQL Server GetTables: " + string.Join(", ", server.GetTables()));
+        Console.WriteLine("SQL Server GetColumns: " + string.Join(", ", server.GetColumns("fruit")));
     }
 
     static void Print(string title, DataTable table)
