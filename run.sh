@@ -3,7 +3,7 @@
 # stand-in, runs the tests and stops the stand-in. ./run.sh example: the same, with the example.
 set -euo pipefail
 cd "$(dirname "$0")"
-packages="mono-devel libsqlite3-0 unixodbc gss-ntlmssp"
+packages="mono-devel libsqlite3-0 unixodbc unixodbc-dev gcc gss-ntlmssp"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
   sudo=$([ "$(id -u)" = 0 ] || echo sudo)
@@ -18,9 +18,15 @@ esac
 dotnet build stubs/SqlServer -v q -nologo
 dotnet build $project -v q -nologo
 
+# GetServers: unixODBC loads the stand-in "SQL SERVER" driver from the odbcinst.ini in ODBCSYSINI.
+mkdir -p .build/odbc
+gcc -shared -fPIC -o .build/odbc/sqlserver.so stubs/odbc/driver.c
+printf '[SQL SERVER]\nDriver=%s\n' "$PWD/.build/odbc/sqlserver.so" > .build/odbc/odbcinst.ini
+export ODBCSYSINI=$PWD/.build/odbc
+
 # Integrated logins: gss-ntlmssp signs in with the one user in this file.
 export NTLM_USER_FILE=$PWD/stubs/ntlm_user
-rm -rf .build/data && mkdir -p .build
+rm -rf .build/data
 mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe .build/data > .build/stand-in.log 2>&1 &
 stand_in=$!
 trap 'kill $stand_in' EXIT

@@ -38,6 +38,7 @@ class Program
         }
         server.ExecuteSqlTran(new ArrayList { "insert into fruit values (3, 'plum', 0.25)", "update fruit set price = 2 where id = 2" });
         Print("SQL Server after ExecuteSqlTran", server.ReturnDataTable("select * from fruit"));
+        Console.WriteLine("SQL Server GetServers: " + string.Join(", ", SqlServerHelper.GetServers() ?? new string[0]));
         Console.WriteLine("SQL Server GetDataBases: " + string.Join(", ", server.GetDataBases()));
         Console.WriteLine("SQL Server GetTables: " + string.Join(", ", server.GetTables()));
         Console.WriteLine("SQL Server GetColumns: " + string.Join(", ", server.GetColumns("fruit")));

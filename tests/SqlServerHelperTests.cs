@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Net;
 using DatabaseHelper;
 using Xunit;
 
@@ -75,6 +76,12 @@ public class SqlServerHelperTests
             db.ExecuteSqlTran(new ArrayList { "delete from people", "insert into nowhere values (1)" }));
         DataTable table = db.ReturnDataTable("select name from people order by id");
         Assert.Equal(new object[] { "Bob", "Cy" }, new[] { table.Rows[0][0], table.Rows[1][0] });
+    }
+
+    [Fact]
+    public void GetServersFindsTheStandInThroughOdbc()
+    {
+        Assert.Equal(new[] { Dns.GetHostName() }, SqlServerHelper.GetServers());
     }
 
     [Fact]

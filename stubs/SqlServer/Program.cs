@@ -27,7 +27,8 @@ class Program
         if (args.Length > 0) dataFolder = args[0];
         if (args.Length > 1) port = int.Parse(args[1]);
         Directory.CreateDirectory(dataFolder);
-        new Thread(AnswerBrowsing) { IsBackground = true }.Start();
+        var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
+        new Thread(() => AnswerBrowsing(udp)) { IsBackground = true }.Start();
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Console.WriteLine("SQL Server stand-in on 127.0.0.1:{0}, data in {1}", port, Path.GetFullPath(dataFolder));
@@ -39,9 +40,8 @@ class Program
     }
 
     // SSRP: CLNT_BCAST_EX (2) and CLNT_UCAST_EX (3) ask for every instance, CLNT_UCAST_INST (4) for one.
-    static void AnswerBrowsing()
+    static void AnswerBrowsing(UdpClient udp)
     {
-        var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
         byte[] data = Encoding.ASCII.GetBytes("ServerName;" + Dns.GetHostName() + ";InstanceName;MSSQLSERVER;IsClustered;No;Version;15.0.2000.5;tcp;" + port + ";;");
         byte[] reply = new byte[] { 5, (byte)data.Length, (byte)(data.Length >> 8) }.Concat(data).ToArray();
         while (true)
