@@ -71,8 +71,7 @@ namespace DatabaseHelper
         private SqlConnection connect = null;
         private SqlCommand command = null;
         /// <summary>
-        /// Stored by every constructor but never assigned to a command, so SqlClient's own command
-        /// default applies.
+        /// Stored by every constructor and given to every command this class makes.
         /// </summary>
         int CommandTimeOut = 30;
 
@@ -254,6 +253,7 @@ namespace DatabaseHelper
             {
                 Open();
                 command = new SqlCommand(sqlstr, connect);
+                command.CommandTimeout = CommandTimeOut;
                 val = command.ExecuteNonQuery();
                 // Clears nothing added here; parameters are never set in this class.
                 command.Parameters.Clear();
@@ -282,6 +282,7 @@ namespace DatabaseHelper
             {
                 Open();//打开数据库
                 SqlDataAdapter da = new SqlDataAdapter(sqlstr, connect);//创建da类
+                da.SelectCommand.CommandTimeout = CommandTimeOut;
                 // The adapter would open and close a closed connection by itself, but Open was
                 // called first so the connection stays open after Fill.
                 da.Fill(ds, "Obj");//填充
@@ -309,6 +310,7 @@ namespace DatabaseHelper
             {
                 Open();
                 command = new SqlCommand(sqlstr, connect);
+                command.CommandTimeout = CommandTimeOut;
                 // CloseConnection ties the shared connection's lifetime to the reader; the caller
                 // must close the reader before any other call here.
                 SqlDataReader rd = command.ExecuteReader(CommandBehavior.CloseConnection);
@@ -333,6 +335,7 @@ namespace DatabaseHelper
             Open();
             command = new SqlCommand();
             command.Connection = connect;
+            command.CommandTimeout = CommandTimeOut;
             SqlTransaction tx = connect.BeginTransaction();
             command.Transaction = tx;
             try
