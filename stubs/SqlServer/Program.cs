@@ -111,12 +111,13 @@ class Session
             {
                 var reply = new MemoryStream();
                 var w = new BinaryWriter(reply);
+                int headers = BitConverter.ToInt32(message, 0); // ALL_HEADERS' length, in batch and transaction requests
                 switch (type)
                 {
                     case 0x12: Prelogin(w); break;
                     case 0x10: Login(message, w); break;
-                    case 0x01: Batch(Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)), w); break;
-                    case 0x0E: Transaction(BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0)), w); break;
+                    case 0x01: Batch(Encoding.Unicode.GetString(message, headers, message.Length - headers), w); break;
+                    case 0x0E: Transaction(BitConverter.ToUInt16(message, headers), w); break;
                     default: throw new NotSupportedException("TDS packet type " + type);
                 }
                 Send(reply.ToArray());
@@ -240,15 +241,17 @@ class Session
     {
         try
         {
-            Execute(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK");
-            if (request == 5) transactions++;
-            byte[] descriptor = BitConverter.GetBytes(transactions);
-            EnvChange(w, request == 5 ? 8 : request == 7 ? 9 : 10, t =>
+            bool begin = request == 5;
+            Execute(begin ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK");
+            if (begin) transactions++;
+            byte[] descriptor = BitConverter.GetBytes(transactions), none = new byte[0];
+            EnvChange(w, begin ? 8 : request == 7 ? 9 : 10, t =>
             {
-                t.Write((byte)(request == 5 ? 8 : 0));
-                if (request == 5) t.Write(descriptor);
-                t.Write((byte)(request == 5 ? 0 : 8));
-                if (request != 5) t.Write(descriptor);
+                foreach (byte[] value in begin ? new[] { descriptor, none } : new[] { none, descriptor })
+                {
+                    t.Write((byte)value.Length);
+                    t.Write(value);
+                }
             });
             Done(w, 0, 0, 0);
         }
