@@ -301,27 +301,30 @@ class Session
             for (int i = 0; i < row.Length; i++)
             {
                 object value = row[i];
-                if (kinds[i] == 'i' || kinds[i] == 'f')
-                {
-                    w.Write((byte)(value is DBNull ? 0 : 8));
-                    if (value is DBNull) continue;
-                    if (kinds[i] == 'i') w.Write(Convert.ToInt64(value));
-                    else w.Write(Convert.ToDouble(value));
-                    continue;
-                }
+                bool fixedLength = kinds[i] == 'i' || kinds[i] == 'f';
                 if (value is DBNull)
                 {
-                    w.Write(ulong.MaxValue);
-                    continue;
+                    if (fixedLength) w.Write((byte)0);
+                    else w.Write(ulong.MaxValue);
                 }
-                byte[] bytes = kinds[i] == 'b' ? (byte[])value : Encoding.Unicode.GetBytes(Convert.ToString(value));
-                w.Write((ulong)bytes.Length);
-                if (bytes.Length > 0)
+                else if (fixedLength)
                 {
-                    w.Write(bytes.Length);
-                    w.Write(bytes);
+                    w.Write((byte)8);
+                    if (kinds[i] == 'i') w.Write(Convert.ToInt64(value));
+                    else w.Write(Convert.ToDouble(value));
                 }
-                w.Write(0);
+                else
+                {
+                    // PLP: total length, one chunk, then the zero-length terminator.
+                    byte[] bytes = kinds[i] == 'b' ? (byte[])value : Encoding.Unicode.GetBytes(Convert.ToString(value));
+                    w.Write((ulong)bytes.Length);
+                    if (bytes.Length > 0)
+                    {
+                        w.Write(bytes.Length);
+                        w.Write(bytes);
+                    }
+                    w.Write(0);
+                }
             }
         }
         Done(w, 0x11, 0xC1, rows.Count);
