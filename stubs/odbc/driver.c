@@ -4,13 +4,23 @@
  * second as "SERVER:Server={...};UID:Login ID=?;PWD:Password=?": the host name alone for the default
  * instance MSSQLSERVER, host\instance for the others. */
 #include <arpa/inet.h>
+#include <errno.h>
+#include <poll.h>
 #include <sql.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <time.h>
 #include <sys/socket.h>
 #include <unistd.h>
+
+static long now(void) /* milliseconds */
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return t.tv_sec * 1000 + t.tv_nsec / 1000000;
+}
 
 SQLRETURN SQL_API SQLAllocHandle(SQLSMALLINT type, SQLHANDLE input, SQLHANDLE *output)
 {
@@ -35,16 +45,22 @@ SQLRETURN SQL_API SQLBrowseConnect(SQLHDBC dbc, SQLCHAR *in, SQLSMALLINT inLengt
     const char *host = getenv("SSRP_HOST");
     char list[4096] = "", reply[4096], result[4200];
     struct sockaddr_in to = { .sin_family = AF_INET, .sin_port = htons(1434) };
-    struct timeval wait = { 0, 500000 };
+    long end = now() + 500;
     int s = socket(AF_INET, SOCK_DGRAM, 0);
     ssize_t n;
 
     inet_pton(AF_INET, host ? host : "127.0.0.1", &to.sin_addr);
-    setsockopt(s, SOL_SOCKET, SO_RCVTIMEO, &wait, sizeof wait);
     sendto(s, "\x03", 1, 0, (struct sockaddr *)&to, sizeof to); /* CLNT_UCAST_EX: every instance */
     /* SVR_RESP (5), a two-byte size, then records "ServerName;h;InstanceName;i;...;;" */
-    while ((n = recv(s, reply, sizeof reply - 1, 0)) > 3 && reply[0] == 5) {
+    for (;;) {
         char *p = reply + 3, *key, *server = NULL, *instance = NULL;
+        struct pollfd ready = { s, POLLIN, 0 };
+        long left = end - now();
+        /* Signals (Mono's GC stops every thread with one) end a poll early with EINTR: wait on. */
+        if (left > 0 && poll(&ready, 1, left) < 0 && errno == EINTR) continue;
+        if (!(ready.revents & POLLIN)) break;
+        n = recv(s, reply, sizeof reply - 1, 0);
+        if (n <= 3 || reply[0] != 5) break;
         reply[n] = 0;
         while ((key = strsep(&p, ";")) != NULL) {
             if (*key != 0) {
