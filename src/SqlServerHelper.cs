@@ -65,7 +65,7 @@ namespace DatabaseHelper
         public string ConnectString
         {
             get { return connectstring; }
-            set { connectstring = value; }
+            set { connectstring = value; connect = new SqlConnection(value); }
         }
 
         private SqlConnection connect = null;
@@ -83,7 +83,7 @@ namespace DatabaseHelper
         public SqlServerHelper(string ConStr, int TimeOut)
         {
             ConnectString = ConStr;
-            // Creates the connection once; changing ConnectString later does not affect it.
+            // Setting ConnectString, here or later, gives the helper a new connection with it.
             connect = new SqlConnection(ConnectString);
 
             CommandTimeOut = TimeOut;
@@ -117,7 +117,7 @@ namespace DatabaseHelper
         {
             //亲测：如果数据库实例名称DataServer带有实例信息，在局域网的机械上不会出错，添加实例名称能够支持不同数据库同名问题，对于连接远程数据库必须要添加实例名称信息；
             //不添加实例名称就可以不需要再设计页面输入时，让用户输入实例名称信息了。
-            ConnectString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};pwd={3}", DataServer, DataBase, UserID, Pwd);
+            ConnectString = new SqlConnectionStringBuilder { DataSource = DataServer, InitialCatalog = DataBase, UserID = UserID, Password = Pwd }.ConnectionString;
             connect = new SqlConnection(ConnectString);
 
             CommandTimeOut = TimeOut;
@@ -135,7 +135,7 @@ namespace DatabaseHelper
         {
             //亲测：如果数据库实例名称DataServer带有实例信息，在局域网的机械上不会出错，添加实例名称能够支持不同数据库同名问题，对于连接远程数据库必须要添加实例名称信息；
             //不添加实例名称就可以不需要再设计页面输入时，让用户输入实例名称信息了。
-            ConnectString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};pwd={3}", DataServer, DataBase, UserID, Pwd);
+            ConnectString = new SqlConnectionStringBuilder { DataSource = DataServer, InitialCatalog = DataBase, UserID = UserID, Password = Pwd }.ConnectionString;
             connect = new SqlConnection(ConnectString);
 
             CommandTimeOut = 30;
@@ -259,12 +259,11 @@ namespace DatabaseHelper
                 command.Parameters.Clear();
 
 
-                // Skipped if the statement throws, so a failed call leaves the connection open for
-                // the next call to reuse.
                 Close();
             }
             catch
             {
+                Close();
                 throw;
             }
             return val;
@@ -284,11 +283,13 @@ namespace DatabaseHelper
                 SqlDataAdapter da = new SqlDataAdapter(sqlstr, connect);//创建da类
                 da.SelectCommand.CommandTimeout = CommandTimeOut;
                 // The adapter would open and close a closed connection by itself, but Open was
-                // called first so the connection stays open after Fill.
+                // called first, so it is closed here.
                 da.Fill(ds, "Obj");//填充
+                Close();
             }
             catch (Exception)
             {
+                Close();
                 throw;
             }
             return ds;
@@ -321,6 +322,7 @@ namespace DatabaseHelper
             }
             catch (SqlException ex)
             {
+                Close();
                 throw new Exception(ex.Message);
             }
 
@@ -352,13 +354,13 @@ namespace DatabaseHelper
                     }
                 }
                 tx.Commit();
+                Close();
             }
             catch (Exception)
             {
                 // Any failure undoes every statement already run in this batch.
                 tx.Rollback();
-                // The connection is not closed on either path and stays open after commit or
-                // rollback.
+                Close();
                 throw;
             }
         }
@@ -524,6 +526,7 @@ namespace DatabaseHelper
                 // Opens its own connection from ConnectString instead of the shared one, so an
                 // open reader elsewhere does not conflict.
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand("select  name AS 数据库" + " from master..sysdatabases", conn);
+                cmd.CommandTimeout = CommandTimeOut;
                 System.Data.SqlClient.SqlDataReader rd = cmd.ExecuteReader();
                 while (rd.Read())
                 {

@@ -21,8 +21,12 @@ public class SqlServerHelperTests
     [Fact]
     public void EveryKindOfConstructorReachesTheServer()
     {
+        var moved = new SqlServerHelper("Data Source=127.0.0.1,1");
+        moved.ConnectString = db.ConnectString;
         var helpers = new[]
         {
+            moved,
+            new SqlServerHelper("127.0.0.1", database, "tester", "se;cret", 30),
             new SqlServerHelper("Data Source=127.0.0.1;Initial Catalog=" + database + ";User ID=tester;pwd=secret"),
             new SqlServerHelper("127.0.0.1", database, "tester", "secret"),
             new SqlServerHelper(database, true),
@@ -54,6 +58,7 @@ public class SqlServerHelperTests
         DataTable table = db.ReturnDataTable("select name from people order by id");
         Assert.Equal(new object[] { "Ann", "Bob" }, new[] { table.Rows[0][0], table.Rows[1][0] });
         Assert.Equal(2, db.ReturnDataSet("select * from people").Tables["Obj"].Rows.Count);
+        Assert.True(db.ConnectTest());
     }
 
     [Fact]
