@@ -59,7 +59,7 @@ namespace DatabaseHelper
         /// </summary>
         public DataTable GetDataTable(string Sql)
         {
-            System.Data.DataTable dt = new DataTable(); ;
+            DataTable dt = new DataTable();
             SQLiteDataAdapter da = new SQLiteDataAdapter();
             try
             {
