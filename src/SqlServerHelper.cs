@@ -517,7 +517,7 @@ namespace DatabaseHelper
         {
             List<string> dbNames = new List<string>();
 
-            System.Data.SqlClient.SqlConnection conn = new System.Data.SqlClient.SqlConnection(ConnectString);
+            SqlConnection conn = new SqlConnection(ConnectString);
 
 
             try
@@ -525,9 +525,9 @@ namespace DatabaseHelper
                 conn.Open();
                 // Opens its own connection from ConnectString instead of the shared one, so an
                 // open reader elsewhere does not conflict.
-                System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand("select  name AS 数据库" + " from master..sysdatabases", conn);
+                SqlCommand cmd = new SqlCommand("select  name AS 数据库" + " from master..sysdatabases", conn);
                 cmd.CommandTimeout = CommandTimeOut;
-                System.Data.SqlClient.SqlDataReader rd = cmd.ExecuteReader();
+                SqlDataReader rd = cmd.ExecuteReader();
                 while (rd.Read())
                 {
                     dbNames.Add(rd.GetString(0));
