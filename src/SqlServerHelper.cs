@@ -417,13 +417,13 @@ namespace DatabaseHelper
                                 int start = result.IndexOf("{") + 1;
                                 // Takes the text between the first "{" and first "}", e.g.
                                 // "SERVER:Server={A,B\\C};UID..." gives "A,B\\C".
-                                int lenth = result.IndexOf("}") - start;
+                                int length = result.IndexOf("}") - start;
 
                                 // start is 0 when no "{" exists, so missing braces yield an empty
                                 // result.
-                                if (start > 0 && lenth > 0)
+                                if (start > 0 && length > 0)
                                 {
-                                    result = result.Substring(start, lenth);
+                                    result = result.Substring(start, length);
                                 }
                                 else
                                 {
@@ -574,14 +574,14 @@ namespace DatabaseHelper
         {
             // Only user tables ('u'), excluding objects SQL Server ships itself.
             string sqlstr = "select object_name (id) from sysobjects where xtype = 'u' and objectproperty (id,'IsMSShipped') = 0";
-            DataTable d = ReturnDataTable(sqlstr);
+            DataTable dt = ReturnDataTable(sqlstr);
 
-            List<string> lo = new List<string>();
-            for (int i = 0; i < d.Rows.Count; i++)
+            List<string> tableNames = new List<string>();
+            for (int i = 0; i < dt.Rows.Count; i++)
             {
-                lo.Add(d.Rows[i][0].ToString());
+                tableNames.Add(dt.Rows[i][0].ToString());
             }
-            return lo.ToArray();
+            return tableNames.ToArray();
         }
 
         #endregion
@@ -599,13 +599,13 @@ namespace DatabaseHelper
             string sqlstr = string.Format("select name from syscolumns where id=object_id('{0}')", TableName == null ? null : TableName.Replace("'", "''"));
             try
             {
-                List<string> lo = new List<string>();
-                DataTable d = ReturnDataTable(sqlstr);
-                for (int i = 0; i < d.Rows.Count; i++)
+                List<string> columnNames = new List<string>();
+                DataTable dt = ReturnDataTable(sqlstr);
+                for (int i = 0; i < dt.Rows.Count; i++)
                 {
-                    lo.Add(d.Rows[i][0].ToString());
+                    columnNames.Add(dt.Rows[i][0].ToString());
                 }
-                return lo.ToArray();
+                return columnNames.ToArray();
             }
             catch
             {
