@@ -84,7 +84,6 @@ namespace DatabaseHelper
         {
             ConnectString = ConStr;
             // Setting ConnectString, here or later, gives the helper a new connection with it.
-            connect = new SqlConnection(ConnectString);
 
             CommandTimeOut = TimeOut;
         }
@@ -100,7 +99,6 @@ namespace DatabaseHelper
         public SqlServerHelper(string ConStr)
         {
             ConnectString = ConStr;
-            connect = new SqlConnection(ConnectString);
             CommandTimeOut = 30;
         }
 
@@ -118,7 +116,6 @@ namespace DatabaseHelper
             //亲测：如果数据库实例名称DataServer带有实例信息，在局域网的机械上不会出错，添加实例名称能够支持不同数据库同名问题，对于连接远程数据库必须要添加实例名称信息；
             //不添加实例名称就可以不需要再设计页面输入时，让用户输入实例名称信息了。
             ConnectString = new SqlConnectionStringBuilder { DataSource = DataServer, InitialCatalog = DataBase, UserID = UserID, Password = Pwd }.ConnectionString;
-            connect = new SqlConnection(ConnectString);
 
             CommandTimeOut = TimeOut;
         }
@@ -136,7 +133,6 @@ namespace DatabaseHelper
             //亲测：如果数据库实例名称DataServer带有实例信息，在局域网的机械上不会出错，添加实例名称能够支持不同数据库同名问题，对于连接远程数据库必须要添加实例名称信息；
             //不添加实例名称就可以不需要再设计页面输入时，让用户输入实例名称信息了。
             ConnectString = new SqlConnectionStringBuilder { DataSource = DataServer, InitialCatalog = DataBase, UserID = UserID, Password = Pwd }.ConnectionString;
-            connect = new SqlConnection(ConnectString);
 
             CommandTimeOut = 30;
         }
